@@ -16,7 +16,8 @@ namespace TordaRix
         ERROR_NOT_ENOUGH_MEMORY = 8,
         ERROR_INVALID_PARAMETER = 87,
         ERROR_NO_MORE_ITEMS = 259,
-        ERROR_BAD_CONFIGURATION = 1610
+        ERROR_BAD_CONFIGURATION = 1610,
+        ERROR_SUCCESS_REBOOT_REQUIRED = 3010
     }
 
     internal class Program
@@ -114,17 +115,17 @@ namespace TordaRix
                         // /x removes the product by its code, and /q runs msiexec with no user
                         // interface.
                         var process = Process.Start("msiexec", "/q /x " + p);
-                        // Each uninstall gets at most 10 seconds. A timeout or a failure stops the
+                        // Each uninstall is waited for until msiexec ends. A failure stops the
                         // whole run, leaving later products installed while earlier ones are
                         // already removed.
-                        process.WaitForExit(10000);                    
+                        process.WaitForExit();                    
 
                         if (!process.HasExited)
                         {
                             Console.WriteLine("ERROR: msiexec timeout");
                             ExitWithCode(1);
                         }
-                        else if (process.ExitCode != 0)
+                        else if (process.ExitCode != 0 && process.ExitCode != (int)WinReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                         {
                             Console.WriteLine(string.Format("ERROR: msiexec exit code: {0}", process.ExitCode));
                             ExitWithCode(1);
@@ -133,8 +134,9 @@ namespace TordaRix
                 }
                 ExitWithCode(0);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(string.Format("ERROR: {0}", ex.Message));
                 ExitWithCode(1);
             }            
         }

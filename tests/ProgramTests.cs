@@ -17,6 +17,7 @@ namespace TordaRix.Tests
         private const string Second = "{22222222-2222-2222-2222-222222222222}";
         private const string Third = "{33333333-3333-3333-3333-333333333333}";
         private readonly string _products = Path.GetTempFileName();
+        private string _aheadOfStubs = "";
 
         public void Dispose()
         {
@@ -35,7 +36,7 @@ namespace TordaRix.Tests
             };
             info.Environment["MSI_PRODUCTS"] = _products;
             info.Environment["LD_LIBRARY_PATH"] = stubs;
-            info.Environment["PATH"] = stubs + ":" + info.Environment["PATH"];
+            info.Environment["PATH"] = _aheadOfStubs + stubs + ":" + info.Environment["PATH"];
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
@@ -55,6 +56,19 @@ namespace TordaRix.Tests
             Assert.Contains(string.Format("{0}\nFound 2 versions:\n{1}\n{2}\n", GatewayCode, First, Second), output);
             Assert.Contains(string.Format("{0}\nFound 1 versions:\n{1}\n", OtherGatewayCode, Third), output);
             Assert.Contains("3 Alnolix Gateway versions will be uninstalled.", output);
+            Assert.Equal(0, exitCode);
+            Assert.Empty(File.ReadAllText(_products));
+
+            // An uninstall that takes longer than ten seconds (a msiexec that sleeps, then hands on to
+            // the stand-in) is waited for, not cut short.
+            var slow = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(slow, "msiexec"), "#!/bin/sh\nsleep 11\nPATH=${PATH#*:} exec msiexec \"$@\"\n");
+            File.SetUnixFileMode(Path.Combine(slow, "msiexec"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            _aheadOfStubs = slow + ":";
+            (output, exitCode) = Run("", "--noconfirm --autoclose", GatewayCode + " " + First);
+            Directory.Delete(slow, true);
+
+            Assert.DoesNotContain("ERROR", output);
             Assert.Equal(0, exitCode);
             Assert.Empty(File.ReadAllText(_products));
         }
