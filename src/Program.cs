@@ -125,7 +125,7 @@ namespace TordaRix
                             Console.WriteLine("ERROR: msiexec timeout");
                             ExitWithCode(1);
                         }
-                        else if (process.ExitCode != 0 && process.ExitCode != (int)WinReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
+                        else if (process.ExitCode != (int)WinReturnCodes.ERROR_SUCCESS && process.ExitCode != (int)WinReturnCodes.ERROR_SUCCESS_REBOOT_REQUIRED)
                         {
                             Console.WriteLine(string.Format("ERROR: msiexec exit code: {0}", process.ExitCode));
                             ExitWithCode(1);
