@@ -97,10 +97,10 @@ namespace TordaRix
                     if (!_noConfirm)
                     {    
                         Console.Write("Press 'Y' to confirm and proceed... ");
-                        var line = Console.ReadKey();
+                        var key = Console.ReadKey();
                         Console.WriteLine();
                         // Any key other than y or Y aborts with exit code 1.
-                        if (line.KeyChar.ToString().ToLower() != "y")
+                        if (key.KeyChar.ToString().ToLower() != "y")
                         {
                             Console.WriteLine("Aborting...");
                             // ExitWithCode never returns, because it ends the process. Nothing
